@@ -1227,6 +1227,16 @@ namespace DbwLogger
 
             private void Cleanup()
             {
+                if (file_ != null)
+                {
+                    file_.Dispose();
+                    file_ = null;
+                }
+                if (device_ != null)
+                {
+                    device_.Close();
+                    device_ = null;
+                }
             }
 
 
