@@ -1092,8 +1092,17 @@ namespace DbwLogger
                     {
                         setButtonsRecording();
                         // The first column of the selected row is parsed as a bus location.
-                        // startRecord ignores the call if a thread is already running.
-                        device_thread_.startRecord(locationFromString(listDevices.Items[listDevices.SelectedIndices[i]].SubItems[0].Text), saveFileDialog1.FileName, bits);
+                        // startRecord ignores the call if a thread is already running. When it
+                        // starts one, the count labels go back to zero with the counters, so the
+                        // first tick's rate is measured from zero.
+                        if (device_thread_.startRecord(locationFromString(listDevices.Items[listDevices.SelectedIndices[i]].SubItems[0].Text), saveFileDialog1.FileName, bits))
+                        {
+                            lblCountHS2.Text = "0";
+                            lblCountPSCM.Text = "0";
+                            lblCountPriv.Text = "0";
+                            lblCountHS1.Text = "0";
+                            lblCountTotal.Text = "0";
+                        }
                     }
                     else
                     {
