@@ -72,7 +72,7 @@ namespace DbwLogger
         /// Requests the recording thread to stop before the components container is disposed. It
         /// only sets the stop flag and does not wait for the thread to end.
         /// </summary>
-        private void aum()
+        private void stopAndDisposeComponents()
         {
             device_thread_.threadRequestStop();
             if (components != null)
@@ -1150,7 +1150,7 @@ namespace DbwLogger
             {
                 try
                 {
-                    this.aum();
+                    this.stopAndDisposeComponents();
                 }
                 finally
                 {
