@@ -758,8 +758,7 @@ namespace DbwLogger
         {
             refreshList(cbAutoSelect.Checked, false);
             txtStatus.Text = device_thread_.getStatus();
-            bool running;
-            running = device_thread_.threadRunning();
+            bool running = device_thread_.threadRunning();
             // This read clears the flag, so only one timer tick after the thread ends sees it as
             // true. That tick is used for a final refresh of the figures.
             bool justFinished = device_thread_.getJustFinished();
@@ -824,7 +823,7 @@ namespace DbwLogger
                         // timer fires every 200 ms, so five ticks make one second. For example, a
                         // count going from 1000 to 1040 in one tick shows 40 * 5 = 200 per second.
                         uint value = (count - Convert.ToUInt32(lCount.Text)) * 5;
-                        String text = Convert.ToString(value); ;
+                        String text = Convert.ToString(value);
                         // Labels are written only when their text changes, which avoids repainting
                         // every 200 ms.
                         if (lRate.Text != text)
@@ -1316,7 +1315,7 @@ namespace DbwLogger
                     case 7:
                         return count_7_;
                     default:
-                        return (uint)0;
+                        return 0;
                 }
             }
             public uint getError(uint chan)
@@ -1340,7 +1339,7 @@ namespace DbwLogger
                     case 7:
                         return error_7_;
                     default:
-                        return (uint)0;
+                        return 0;
                 }
             }
             public void setBits(byte bits)
