@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
-using Microsoft.CSharp;
 using System.ComponentModel;
 using System.Threading;
 using System.Windows.Forms;
-using System.Linq;
 
 namespace DbwLogger
 {
