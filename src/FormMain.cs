@@ -247,7 +247,7 @@ namespace DbwLogger
             // saveFileDialog1
             // 
             this.saveFileDialog1.Filter = "DBW files|*.dbw|All files|*.*";
-            this.saveFileDialog1.FileOk += new System.ComponentModel.CancelEventHandler(this.saveFileDialog1_FileOk_1);
+            this.saveFileDialog1.FileOk += new System.ComponentModel.CancelEventHandler(this.saveFileDialog1_FileOk);
             // 
             // cbRxHS1
             // 
@@ -1128,7 +1128,7 @@ namespace DbwLogger
         /// FileOk fires only on a confirmed choice, so a cancelled dialog keeps the previous file
         /// name.
         /// </summary>
-        private void saveFileDialog1_FileOk_1(object sender, CancelEventArgs e)
+        private void saveFileDialog1_FileOk(object sender, CancelEventArgs e)
         {
             lblFileName.Text = saveFileDialog1.FileName;
             setButtons();
