@@ -1013,7 +1013,7 @@ namespace DbwLogger
 
         /// <summary>
         /// Expects three colon-separated numbers, such as "1:12:3". In that example first is 1 and
-        /// ir is 4, so the middle part is Substring(2, 2), which gives "12". The string returns 0
+        /// ir is 4, so the middle part is Substring(2, 2), which gives "12". The method returns 0
         /// when the second colon is missing or the first or last part is empty. Each part must fit
         /// in a byte, or Convert.ToByte throws.
         /// </summary>
